@@ -415,6 +415,12 @@ namespace DMXRecorder
             elapsedTime.Text = ViewConstants.formatTimeHoursMinutesSeconds(m_recorder.ElapsedMs);
             fps.Text = Math.Round(m_recorder.CurrentFPS) + "fps (recorded)";
 
+            // The recorder's stop event brings the window to its stopped state.
+            if (m_isTrial && m_recorder.IsRecording && m_recorder.ElapsedMs >= TRIAL_LIMIT_MS)
+            {
+                m_recorder.stop();
+            }
+
             if (m_status.HasErrors)
             {
                 errorBox.Visibility = Visibility.Visible;
@@ -570,8 +576,8 @@ namespace DMXRecorder
 
         private void M_licenceManager_LicenceChange(Licence licence)
         {
-            // No licence at all counts as a trial.
-            m_isTrial = m_licenceManager.Licence == null || m_licenceManager.Licence.Type == Licence.LicenceType.Trial;
+            // No licence at all counts as a trial, and so does the demo licence.
+            m_isTrial = m_licenceManager.Licence == null || m_licenceManager.Licence.Type == Licence.LicenceType.demo;
         }
 
         #endregion
