@@ -144,7 +144,7 @@ namespace Tests
         [Fact]
         public void FailedOrCancelledEncodingKeepsTheTake()
         {
-            record(300);
+            record(500);
 
             var failed = new WorkProgress();
             m_recorder.createVideo(Path.Combine(m_dir, "take.mp4"), "no-such-preset", 20, failed);
@@ -184,7 +184,7 @@ namespace Tests
         [Fact]
         public void DiscardDeletesTheTake()
         {
-            record(300);
+            record(500);
             Assert.True(File.Exists(CAPTURE));
 
             m_recorder.deleteTempFiles();

@@ -10,8 +10,6 @@ namespace TalmeZa.Model
     /// </summary>
     public class WorkProgress
     {
-        private WorkProgress m_parent;
-        private List<WorkProgress> m_children = new List<WorkProgress>();
         private List<string> m_warnings = new List<string>();
         private double m_progress;
         private volatile bool m_isCancelled;
@@ -21,47 +19,25 @@ namespace TalmeZa.Model
         public string SubTitle { get; set; } = "";
         public double ParentScale { get; set; } = 1.0;
 
-        public WorkProgress Parent
-        {
-            get
-            {
-                return m_parent;
-            }
-            set
-            {
-                if (m_parent != null)
-                {
-                    lock (m_parent.m_children)
-                    {
-                        m_parent.m_children.Remove(this);
-                    }
-                }
-                m_parent = value;
-                if (m_parent != null)
-                {
-                    lock (m_parent.m_children)
-                    {
-                        m_parent.m_children.Add(this);
-                    }
-                }
-            }
-        }
+        public WorkProgress Parent { get; set; }
 
         /// <summary>
-        /// This task's own part plus its children's, at most 1.
+        /// At most 1. A change of a child's progress adds to its parent's, scaled by ParentScale.
         /// </summary>
         public double Progress
         {
             get
             {
-                lock (m_children)
-                {
-                    return Math.Min(1.0, m_progress + m_children.Sum(c => c.Progress * c.ParentScale));
-                }
+                return Math.Min(1.0, m_progress);
             }
             set
             {
+                double change = value - m_progress;
                 m_progress = value;
+                if (Parent != null)
+                {
+                    Parent.Progress = Parent.m_progress + change * ParentScale;
+                }
             }
         }
 
@@ -69,7 +45,7 @@ namespace TalmeZa.Model
         {
             get
             {
-                return m_isCancelled || (m_parent != null && m_parent.IsCancelled);
+                return m_isCancelled || (Parent != null && Parent.IsCancelled);
             }
         }
 
