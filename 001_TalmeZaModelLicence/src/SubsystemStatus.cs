@@ -157,11 +157,6 @@ namespace TalmeZa.Model
             return string.Join(Environment.NewLine, lines);
         }
 
-        public override string ToString()
-        {
-            return ToString(Environment.NewLine);
-        }
-
         public static string formatException(Exception ex, string separator)
         {
             var messages = new List<string>();
