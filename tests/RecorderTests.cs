@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
+using System.Text;
 using System.Threading;
 using DMXRecorder.Model;
 using LE2.Model.Media;
@@ -57,21 +58,30 @@ namespace Tests
             Assert.False(m_recorder.Status.HasErrors, m_recorder.Status.ToString(" > "));
         }
 
-        private static string run(string program, string args)
+        /// <summary>
+        /// What the program writes to its standard output; it must succeed.
+        /// </summary>
+        private static byte[] run(string program, string args)
         {
             var info = new ProcessStartInfo(program, args) { UseShellExecute = false, RedirectStandardOutput = true };
             using (var process = Process.Start(info))
             {
-                string output = process.StandardOutput.ReadToEnd();
+                var output = new MemoryStream();
+                process.StandardOutput.BaseStream.CopyTo(output);
                 process.WaitForExit();
                 Assert.Equal(0, process.ExitCode);
-                return output.Trim();
+                return output.ToArray();
             }
+        }
+
+        private static string runForText(string program, string args)
+        {
+            return Encoding.ASCII.GetString(run(program, args)).Trim();
         }
 
         private static int captureFrames(string format)
         {
-            return int.Parse(run("ffprobe", "-v error -f " + format + " -count_frames -show_entries stream=nb_read_frames -of csv=p=0 \"" + CAPTURE + "\""));
+            return int.Parse(runForText("ffprobe", "-v error -f " + format + " -count_frames -show_entries stream=nb_read_frames -of csv=p=0 \"" + CAPTURE + "\""));
         }
 
         /// <summary>
@@ -79,7 +89,7 @@ namespace Tests
         /// </summary>
         private static string probeVideo(string file)
         {
-            return run("ffprobe", "-v error -count_frames -select_streams v:0 -show_entries stream=width,height,nb_read_frames -of csv=p=0 \"" + file + "\"");
+            return runForText("ffprobe", "-v error -count_frames -select_streams v:0 -show_entries stream=width,height,nb_read_frames -of csv=p=0 \"" + file + "\"");
         }
 
         [Fact]
@@ -99,14 +109,7 @@ namespace Tests
             Assert.Equal("64,48," + frames, probeVideo(video));
             Assert.False(File.Exists(CAPTURE));
 
-            var frame = new MemoryStream();
-            var info = new ProcessStartInfo("ffmpeg", "-v error -i \"" + video + "\" -frames:v 1 -f rawvideo -pix_fmt rgb24 -") { UseShellExecute = false, RedirectStandardOutput = true };
-            using (var process = Process.Start(info))
-            {
-                process.StandardOutput.BaseStream.CopyTo(frame);
-                process.WaitForExit();
-            }
-            byte[] pixels = frame.ToArray();
+            byte[] pixels = run("ffmpeg", "-v error -i \"" + video + "\" -frames:v 1 -f rawvideo -pix_fmt rgb24 -");
             int middle = (24 * 64 + 32) * 3;
             Assert.InRange(pixels[middle], COLOUR.R - 8, COLOUR.R + 8);
             Assert.InRange(pixels[middle + 1], COLOUR.G - 8, COLOUR.G + 8);
