@@ -32,12 +32,12 @@ namespace TalmeZa.Model
 
         public static string getMandatoryAttributeAsString(XmlNode node, string name)
         {
-            XmlAttribute attribute = node.Attributes == null ? null : node.Attributes[name];
-            if (attribute == null)
+            string value = getOptionalAttributeAsString(node, name, null);
+            if (value == null)
             {
                 throw new Exception("Missing mandatory attribute: " + name);
             }
-            return attribute.Value;
+            return value;
         }
 
         public static bool getMandatoryAttributeAsBool(XmlNode node, string name)
