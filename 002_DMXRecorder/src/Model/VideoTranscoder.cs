@@ -74,7 +74,14 @@ namespace LE2.Model.Media
                 {
                     if (progress.IsCancelled)
                     {
-                        ffmpeg.Kill();
+                        try
+                        {
+                            ffmpeg.Kill();
+                        }
+                        catch (InvalidOperationException)
+                        {
+                            // ffmpeg ended by itself since the wait: the cancel still ends quietly.
+                        }
                         break;
                     }
                 }
