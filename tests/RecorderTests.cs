@@ -20,14 +20,13 @@ namespace Tests
         private static readonly string CAPTURE = Path.Combine(Path.GetTempPath(), "LJ-SPOUT-REC", "capture.data");
         private static readonly Color COLOUR = Color.FromArgb(200, 40, 90);
 
-        private string m_dir = Path.Combine(Path.GetTempPath(), "tests-" + Guid.NewGuid().ToString("N"));
+        private TempDataDirectory m_dir = new TempDataDirectory();
         private string m_senderFile;
         private Recorder m_recorder = new Recorder();
 
         public RecorderTests()
         {
-            Directory.CreateDirectory(m_dir);
-            m_senderFile = Path.Combine(m_dir, "colour.png");
+            m_senderFile = Path.Combine(m_dir.Path, "colour.png");
             using (var image = new Bitmap(65, 49, PixelFormat.Format24bppRgb))
             {
                 using (var g = Graphics.FromImage(image))
@@ -36,14 +35,14 @@ namespace Tests
                 }
                 image.Save(m_senderFile, ImageFormat.Png);
             }
-            Environment.SetEnvironmentVariable("SPOUT_SENDERS", m_dir);
+            Environment.SetEnvironmentVariable("SPOUT_SENDERS", m_dir.Path);
         }
 
         public void Dispose()
         {
             m_recorder.stop();
             m_recorder.deleteTempFiles();
-            Directory.Delete(m_dir, true);
+            m_dir.Dispose();
         }
 
         /// <summary>
@@ -99,7 +98,7 @@ namespace Tests
             int frames = captureFrames("jpeg_pipe");
             Assert.True(frames > 2, "frames: " + frames);
 
-            string video = Path.Combine(m_dir, "take.mp4");
+            string video = Path.Combine(m_dir.Path, "take.mp4");
             var progress = new WorkProgress();
             m_recorder.createVideo(video, "ultrafast", 20, progress);
 
@@ -125,7 +124,7 @@ namespace Tests
 
             foreach (string extension in new[] { "avi", "mov", "wmv" })
             {
-                string video = Path.Combine(m_dir, "take." + extension);
+                string video = Path.Combine(m_dir.Path, "take." + extension);
                 new VideoTranscoder().createSlideshow(CAPTURE, 0, 25, video, "ultrafast", 65, 49, new WorkProgress());
                 Assert.Equal("64,48," + frames, probeVideo(video));
             }
@@ -134,7 +133,7 @@ namespace Tests
         [Fact]
         public void TooShortTakeEndsTheProgressWithAWarning()
         {
-            string video = Path.Combine(m_dir, "take.mp4");
+            string video = Path.Combine(m_dir.Path, "take.mp4");
             var progress = new WorkProgress();
 
             m_recorder.createVideo(video, "ultrafast", 20, progress);
@@ -150,14 +149,14 @@ namespace Tests
             record(500);
 
             var failed = new WorkProgress();
-            m_recorder.createVideo(Path.Combine(m_dir, "take.mp4"), "no-such-preset", 20, failed);
+            m_recorder.createVideo(Path.Combine(m_dir.Path, "take.mp4"), "no-such-preset", 20, failed);
             Assert.StartsWith("ffmpeg failed: ", Assert.Single(failed.Warnings));
             Assert.True(failed.IsEnded);
             Assert.True(File.Exists(CAPTURE));
 
             var cancelled = new WorkProgress();
             cancelled.cancel();
-            m_recorder.createVideo(Path.Combine(m_dir, "take.mp4"), "ultrafast", 20, cancelled);
+            m_recorder.createVideo(Path.Combine(m_dir.Path, "take.mp4"), "ultrafast", 20, cancelled);
             Assert.Empty(cancelled.Warnings);
             Assert.True(cancelled.IsEnded);
             Assert.True(File.Exists(CAPTURE));
