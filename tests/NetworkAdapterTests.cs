@@ -46,6 +46,7 @@ namespace Tests
             Assert.Equal("203.0.113.9", placeholder.ip);
             Assert.Equal("AA0000000009", placeholder.mac);
             Assert.DoesNotContain(placeholder, ADAPTERS);
+            Assert.False(placeholder.isIpSameSubnet(FIRST.ip));
         }
 
         [Fact]

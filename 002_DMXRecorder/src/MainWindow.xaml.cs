@@ -232,6 +232,8 @@ namespace DMXRecorder
             catch (Exception e)
             {
                 MessageBox.Show(this, SubsystemStatus.formatException(e, " > "), "Recording Error");
+                stopBtn.Visibility = Visibility.Collapsed;
+                prepareForNewRecord();
             }
         }
 
@@ -262,19 +264,20 @@ namespace DMXRecorder
 
         #region -- Closing
         /// <summary>
-        /// The first close request is cancelled and a confirmation is shown. AskToClose sets
-        /// m_isClosingConfirmed before calling Close again, so that second request passes.
+        /// The first close request is cancelled and a confirmation is shown; requests made while
+        /// it is open are cancelled too. AskToClose sets m_isClosingConfirmed before calling Close
+        /// again, so that second request passes.
         /// </summary>
         void MainWindow_Closing(object sender, CancelEventArgs e)
         {
-            if (m_isClosingConfirmed || m_isWaitingForAskToClose)
+            if (m_isClosingConfirmed)
             {
                 //Accept closing already!
                 return;
             }
 
             //Let's ask for confirmation
-            AskToClose();
+            if (!m_isWaitingForAskToClose) AskToClose();
 
             //Cancel closing for now
             e.Cancel = true;
@@ -451,26 +454,31 @@ namespace DMXRecorder
                     return;
                 }
 
-                // A zero width means no frame size yet, so nothing is drawn.
-                if (sour.Dimensions.Width <= 0)
+                // The capture thread swaps the frame buffer under the same lock when the sender
+                // changes size, so the size and the buffer read here belong together.
+                lock (sour)
                 {
-                    return;
-                }
+                    // A zero width means no frame size yet, so nothing is drawn.
+                    if (sour.Dimensions.Width <= 0)
+                    {
+                        return;
+                    }
 
-                // Rebuilt when the sender size changes, or when preview.Source was replaced, as
-                // prepareForNewRecord does with its placeholder.
-                if (m_previewBitmap == null || (sour.Dimensions.Width != m_previewBitmap.Width || sour.Dimensions.Height != m_previewBitmap.Height || preview.Source != m_previewBitmap.Bitmap))
-                {
-                    m_previewBitmap = new MyWriteableBitmap(m_source.Dimensions.Width, m_source.Dimensions.Height, PixelFormats.Bgr24);
-                    preview.Source = m_previewBitmap.Bitmap;
-                }
+                    // Rebuilt when the sender size changes, or when preview.Source was replaced, as
+                    // prepareForNewRecord does with its placeholder.
+                    if (m_previewBitmap == null || (sour.Dimensions.Width != m_previewBitmap.Width || sour.Dimensions.Height != m_previewBitmap.Height || preview.Source != m_previewBitmap.Bitmap))
+                    {
+                        m_previewBitmap = new MyWriteableBitmap(m_source.Dimensions.Width, m_source.Dimensions.Height, PixelFormats.Bgr24);
+                        preview.Source = m_previewBitmap.Bitmap;
+                    }
 
-                var pt = m_recorder.BitmapBuffer;
-                if (pt != IntPtr.Zero)
-                {
-                    // Copies Data.Length bytes, so the recorder buffer must hold a Bgr24 frame at
-                    // this stride: 1920x1080 needs 5760 x 1080 = 6,220,800 bytes.
-                    Marshal.Copy(pt, m_previewBitmap.Data, 0, m_previewBitmap.Data.Length);
+                    var pt = m_recorder.BitmapBuffer;
+                    if (pt != IntPtr.Zero)
+                    {
+                        // Copies Data.Length bytes, so the recorder buffer must hold a Bgr24 frame at
+                        // this stride: 1920x1080 needs 5760 x 1080 = 6,220,800 bytes.
+                        Marshal.Copy(pt, m_previewBitmap.Data, 0, m_previewBitmap.Data.Length);
+                    }
                 }
 
                 m_previewBitmap?.commit();

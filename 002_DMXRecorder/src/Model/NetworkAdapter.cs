@@ -129,6 +129,7 @@ namespace DMXRecorder.Model
                 finalOne.macBytes = new byte[3] { 0, 0, 0 };
                 finalOne.ipBytes = new byte[4] { 0, 0, 0, 0 };
                 finalOne.mask = "255.255.255.255";
+                finalOne.maskBytes = new byte[4] { 255, 255, 255, 255 };
                 finalOne.type = System.Net.NetworkInformation.NetworkInterfaceType.Unknown;
                 finalOne.name = "Disconnected";
                 finalOne.connected = false;

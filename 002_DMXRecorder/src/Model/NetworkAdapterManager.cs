@@ -66,6 +66,7 @@ namespace DMXRecorder.Model
         }
 
         private List<NetworkAdapter> m_adapters = new List<NetworkAdapter>();
+        private object m_adaptersLock = new object();
 
         private NetworkAdapter m_defaultNetworkAdapter;
         private NetworkAdapter m_anyNetworkAdapter;
@@ -78,12 +79,18 @@ namespace DMXRecorder.Model
         /// </summary>
         public void scanForAdapters()
         {
-            collectNetworkInferfaceInformation();
-            m_adapters.Insert(0, m_defaultNetworkAdapter);
+            List<NetworkAdapter> adapters;
+            // Rescans can run at once on system threads; each one swaps and fills its list alone.
+            lock (m_adaptersLock)
+            {
+                collectNetworkInferfaceInformation();
+                m_adapters.Insert(0, m_defaultNetworkAdapter);
+                adapters = m_adapters;
+            }
             
             if (AdaptersChange != null)
             {
-                AdaptersChange(m_adapters);
+                AdaptersChange(adapters);
             }
         }
 
@@ -93,7 +100,10 @@ namespace DMXRecorder.Model
             {
                 // Returns a copy so callers can insert or add entries without changing the
                 // manager's own list.
-                return new List<NetworkAdapter>(m_adapters);
+                lock (m_adaptersLock)
+                {
+                    return new List<NetworkAdapter>(m_adapters);
+                }
             }
         }
 

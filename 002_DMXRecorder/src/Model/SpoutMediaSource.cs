@@ -93,14 +93,19 @@ namespace DMXRecorder.Model
                 throw new Exception("Spout sender not found: " + m_senderName);
             }
 
-            if (m_bitmap == null || width != m_dimensions.Width || height != m_dimensions.Height)
+            // A new size swaps the bitmap under the lock that the preview takes on another thread
+            // to read Dimensions and Bitmap together.
+            lock (this)
             {
-                UnmanagedBitmap old = m_bitmap;
-                m_bitmap = new UnmanagedBitmap(width, height);
-                m_dimensions = new Size(width, height);
-                if (old != null)
+                if (m_bitmap == null || width != m_dimensions.Width || height != m_dimensions.Height)
                 {
-                    old.Dispose();
+                    UnmanagedBitmap old = m_bitmap;
+                    m_bitmap = new UnmanagedBitmap(width, height);
+                    m_dimensions = new Size(width, height);
+                    if (old != null)
+                    {
+                        old.Dispose();
+                    }
                 }
             }
             m_bitmap.write(pixels);
