@@ -448,25 +448,25 @@ namespace DMXRecorder
                     return;
                 }
 
-                var sour = m_source;
-                if (sour == null)
+                var source = m_source;
+                if (source == null)
                 {
                     return;
                 }
 
                 // The capture thread swaps the frame buffer under the same lock when the sender
                 // changes size, so the size and the buffer read here belong together.
-                lock (sour)
+                lock (source)
                 {
                     // A zero width means no frame size yet, so nothing is drawn.
-                    if (sour.Dimensions.Width <= 0)
+                    if (source.Dimensions.Width <= 0)
                     {
                         return;
                     }
 
                     // Rebuilt when the sender size changes, or when preview.Source was replaced, as
                     // prepareForNewRecord does with its placeholder.
-                    if (m_previewBitmap == null || (sour.Dimensions.Width != m_previewBitmap.Width || sour.Dimensions.Height != m_previewBitmap.Height || preview.Source != m_previewBitmap.Bitmap))
+                    if (m_previewBitmap == null || (source.Dimensions.Width != m_previewBitmap.Width || source.Dimensions.Height != m_previewBitmap.Height || preview.Source != m_previewBitmap.Bitmap))
                     {
                         m_previewBitmap = new MyWriteableBitmap(m_source.Dimensions.Width, m_source.Dimensions.Height, PixelFormats.Bgr24);
                         preview.Source = m_previewBitmap.Bitmap;
