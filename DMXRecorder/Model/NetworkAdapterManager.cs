@@ -19,18 +19,15 @@ namespace DMXRecorder.Model
             // at the head of the list.
             m_defaultNetworkAdapter = new NetworkAdapter();
             m_defaultNetworkAdapter.ip = "127.0.0.1";
-            byte[] temp1 = new byte[] { 127, 0, 0, 1 };
-            m_defaultNetworkAdapter.ipBytes = temp1;
+            m_defaultNetworkAdapter.ipBytes = new byte[] { 127, 0, 0, 1 };
 
             // The loopback entry has no physical address, so its MAC fields reuse the loopback IP
             // text and bytes.
             m_defaultNetworkAdapter.mac = "127.0.0.1";
-            byte[] temp2 = new byte[] { 127, 0, 0, 1 };
-            m_defaultNetworkAdapter.macBytes =  temp2;
+            m_defaultNetworkAdapter.macBytes = new byte[] { 127, 0, 0, 1 };
 
             m_defaultNetworkAdapter.mask = "255.255.255.255";
-            byte[] temp3 = new byte[] { 255, 255, 255, 255 };
-            m_defaultNetworkAdapter.maskBytes = temp3;
+            m_defaultNetworkAdapter.maskBytes = new byte[] { 255, 255, 255, 255 };
 
             m_defaultNetworkAdapter.broadcastIp = "255.255.255.255";
             m_defaultNetworkAdapter.type = NetworkInterfaceType.Loopback;
@@ -49,16 +46,13 @@ namespace DMXRecorder.Model
             m_anyNetworkAdapter = new NetworkAdapter();
             m_anyNetworkAdapter.ip = "0.0.0.0";
             m_anyNetworkAdapter.connected = true;
-            byte[] temp1 = new byte[4];
-            m_anyNetworkAdapter.ipBytes = temp1;
+            m_anyNetworkAdapter.ipBytes = new byte[4];
 
             m_anyNetworkAdapter.mac = "0.0.0.0";
-            byte[] temp2 = new byte[4];
-            m_anyNetworkAdapter.macBytes =  temp2;
+            m_anyNetworkAdapter.macBytes = new byte[4];
 
             m_anyNetworkAdapter.mask = "255.255.255.255";
-            byte[] temp3 = new byte[] { 255, 255, 255, 255 };
-            m_anyNetworkAdapter.maskBytes = temp3;
+            m_anyNetworkAdapter.maskBytes = new byte[] { 255, 255, 255, 255 };
 
             m_anyNetworkAdapter.broadcastIp = "255.255.255.255";
             m_anyNetworkAdapter.type = NetworkInterfaceType.Ethernet;
