@@ -77,7 +77,7 @@ namespace DMXRecorder.Model
             // Rescans can run at once on system threads; each one swaps and fills its list alone.
             lock (m_adaptersLock)
             {
-                collectNetworkInferfaceInformation();
+                collectNetworkInterfaceInformation();
                 m_adapters.Insert(0, m_defaultNetworkAdapter);
                 adapters = m_adapters;
             }
@@ -121,7 +121,7 @@ namespace DMXRecorder.Model
         /// Builds one entry per IPv4 unicast address, so an adapter with two IPv4 addresses appears
         /// twice with the same MAC.
         /// </summary>
-        private void collectNetworkInferfaceInformation()
+        private void collectNetworkInterfaceInformation()
         {
             List<NetworkAdapter> networkAdapterList = new List<NetworkAdapter>();
 
