@@ -93,25 +93,25 @@ namespace DMXRecorder.Model
 
 
             int foundLevel = 0;
-            foreach (var i in adapters)
+            foreach (var adapter in adapters)
             {
                 // Any later IP match replaces an earlier pick, MAC matches included.
-                if (preferredIP == i.ip)
+                if (preferredIP == adapter.ip)
                 {
-                    finalOne = i;
+                    finalOne = adapter;
                     foundLevel = 3;
                 }
 
                 //If we haven't found both, try one by one from best to worse
-                if (foundLevel < 2 && i.mac == preferredMAC)
+                if (foundLevel < 2 && adapter.mac == preferredMAC)
                 {
-                    finalOne = i;
+                    finalOne = adapter;
                     foundLevel = 2;
                 }
                 // This replaces the pick only while it is loopback.
-                if (foundLevel < 1 && finalOne.type == System.Net.NetworkInformation.NetworkInterfaceType.Loopback && i.type != System.Net.NetworkInformation.NetworkInterfaceType.Loopback)
+                if (foundLevel < 1 && finalOne.type == System.Net.NetworkInformation.NetworkInterfaceType.Loopback && adapter.type != System.Net.NetworkInformation.NetworkInterfaceType.Loopback)
                 {
-                    finalOne = i;
+                    finalOne = adapter;
                     foundLevel = 1;
                 }
             }

@@ -271,17 +271,17 @@ namespace DMXRecorder.View
 
         void networkInterfaceBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            NetworkAdapter c = networkInterfaceBox.SelectedItem as NetworkAdapter;
-            if (c != null)
+            NetworkAdapter adapter = networkInterfaceBox.SelectedItem as NetworkAdapter;
+            if (adapter != null)
             {
                 // Only a selection made by the user updates the preferred MAC and IP.
                 if (!m_suspendAdapterUpdate)
                 {
-                    m_preferredMAC = c.mac;
-                    m_preferredIP = c.ip;
+                    m_preferredMAC = adapter.mac;
+                    m_preferredIP = adapter.ip;
                 }
 
-                Adapter = c;
+                Adapter = adapter;
             }
         }
 
