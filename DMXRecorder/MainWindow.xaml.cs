@@ -215,14 +215,10 @@ namespace DMXRecorder
 
             try
             {
-                var codec = "libx264";
-
                 // Maps the list position to a recorder quality: Best gives 0, Normal 20, Lowest
                 // 40.
-                int quality = qualityBox.SelectedIndex * 10;
-
-                m_recorder.Quality = quality;
-                m_recorder.Codec = codec;
+                m_recorder.Quality = qualityBox.SelectedIndex * 10;
+                m_recorder.Codec = "libx264";
 
                 // The cast drops any fraction, so 29.97 becomes 29.
                 m_recorder.start((int)fpsBox.Value, m_source);

@@ -227,11 +227,10 @@ namespace DMXRecorder.Model
                 progress.SubTitle = "Encoding your video...";
                 VideoTranscoder transcoder = new VideoTranscoder();
 
-                long elapsedTimeMs = m_lastFrameElapsedMs; //in ms
                 // The output rate comes from the capture itself: the elapsed time runs from the
                 // first frame to the last, e.g. 301 frames in 6000 ms are 300 intervals, giving
                 // 50 fps, so playback runs at the real capture speed.
-                double fps = (double)(m_frameCounter - 1) / elapsedTimeMs * 1000.0;
+                double fps = (double)(m_frameCounter - 1) / m_lastFrameElapsedMs * 1000.0;
 
                 var encodeProgress = new WorkProgress() { Parent = progress, ParentScale = 1.0 };
                 int width = m_source.Dimensions.Width;
