@@ -378,7 +378,7 @@ namespace DMXRecorder
             var progress = new WorkProgress();
             progress.Title = "Meticulously crafting your precious video. Please go take a coffee.";
 
-            var p = new WorkProgressForm(progress);
+            var progressForm = new WorkProgressForm(progress);
             // The video is built on a pool thread while the modal progress form blocks here until
             // it closes.
             Task.Run(() =>
@@ -386,7 +386,7 @@ namespace DMXRecorder
                 m_recorder.createVideo(m_saveDlg.FileName, preset, quality, progress);
             });
 
-            p.ShowDialog();
+            progressForm.ShowDialog();
 
             if (progress.Warnings.Count > 0)
             {
